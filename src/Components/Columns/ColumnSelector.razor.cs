@@ -11,6 +11,7 @@ using Velranex.Reporting.Models.Query;
 using Velranex.Reporting.Views.Helpers;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
+using MudBlazor;
 
 namespace Velranex.Reporting.Views.Components.Columns;
 
@@ -128,6 +129,12 @@ public partial class ColumnSelector : FendaRaComponentBase
             }
         }
     }
+
+    /// <summary>
+    /// MudTreeView takes its items wrapped in TreeItemData.
+    /// </summary>
+    private static IReadOnlyCollection<TreeItemData<TreeViewColumnData>> ToTreeItems(IEnumerable<TreeViewColumnData> items) =>
+        items.Select(item => new TreeItemData<TreeViewColumnData> { Value = item, Expandable = item.HasChild, Expanded = item.IsExpanded }).ToList();
 
     private void ExpandedChanged(bool value, TreeViewColumnData item)
     {

@@ -88,7 +88,7 @@ public class AddConnectionComponent : ComponentBase {
                 itemBuilder.AddAttribute(16, "Variant", Variant.Filled);
                 itemBuilder.AddAttribute(17, "Icon", AddIcon);
                 itemBuilder.AddAttribute(18, "Color", Color.Tertiary);
-                itemBuilder.AddAttribute(19, "DisableElevation", true);
+                itemBuilder.AddAttribute(19, "DropShadow", false);
                 itemBuilder.AddAttribute(20, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OnSaveClicked));
                 itemBuilder.AddAttribute(21, "Title", localization.GetString<CoreLanguageModel>(x => x.General.Save));
                 itemBuilder.CloseComponent();

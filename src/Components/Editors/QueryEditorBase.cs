@@ -138,7 +138,7 @@ namespace Velranex.Reporting.Views.Components.Editors
         protected RenderFragment Toolbar => __builder =>
         {
             __builder.OpenComponent<MudToolBar>(0);
-            __builder.AddAttribute(1, "DisableGutters", true);
+            __builder.AddAttribute(1, "Gutters", false);
             __builder.AddAttribute(2, "Dense", true);
             __builder.AddAttribute(3, "ChildContent", (RenderFragment)ToolbarButtons);
             __builder.CloseComponent();
@@ -364,7 +364,7 @@ namespace Velranex.Reporting.Views.Components.Editors
         /// Clicking the backdrop does not close these dialogs; Escape does, and the dialog then
         /// returns as canceled.
         /// </summary>
-        private readonly DialogOptions dialogOptions = new() { FullWidth = false, Position = DialogPosition.Center, CloseOnEscapeKey = true, DisableBackdropClick = true };
+        private readonly DialogOptions dialogOptions = new() { FullWidth = false, Position = DialogPosition.Center, CloseOnEscapeKey = true, BackdropClick = false };
 
         /// <summary>
         /// Asks for confirmation first; any answer other than Yes leaves the current template

@@ -185,7 +185,7 @@ public partial class LoadTemplateDialog
         var options = new MudBlazor.DialogOptions()
         {
             Position = MudBlazor.DialogPosition.Center,
-            DisableBackdropClick = true, CloseOnEscapeKey = false,
+            BackdropClick = false, CloseOnEscapeKey = false,
             MaxWidth = MudBlazor.MaxWidth.ExtraLarge
         };
         MudDialog?.SetOptions(options);

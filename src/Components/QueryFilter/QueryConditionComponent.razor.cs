@@ -1,5 +1,3 @@
-using Velranex.Core.Shared.Extensions;
-using Velranex.Core.Shared.Helpers;
 using Velranex.Reporting.Models.Query.QueryCondition;
 using Velranex.Reporting.Shared;
 using Microsoft.AspNetCore.Components;
@@ -76,7 +74,7 @@ public class QueryConditionComponent : QueryFilterComponentbase
 					__builder3.OpenComponent<MudIconButton>(8);
 					__builder3.AddAttribute(9, "Color", (object) Color.Error);
 					__builder3.AddAttribute(10, "Size", (object) Size.Small);
-					__builder3.AddAttribute(11, "DisableElevation", (object) true);
+					__builder3.AddAttribute(11, "DropShadow", (object) false);
 					__builder3.AddAttribute(12, "Icon", (object) "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M6 19c0 1.1.9 2 2 2h8c1.1 0 2-.9 2-2V7H6v12zM19 4h-3.5l-1-1h-5l-1 1H5v2h14V4z\"/>");
 					__builder3.AddAttribute(13, "Variant", (object) Variant.Filled);
 					__builder3.AddAttribute(14, "Title", LocalizationService.GetString<global::Velranex.Core.Models.Language.CoreLanguageModel>((System.Linq.Expressions.Expression<System.Func<global::Velranex.Core.Models.Language.CoreLanguageModel, string>>) ((global::Velranex.Core.Models.Language.CoreLanguageModel x) => x.General.Delete), Array.Empty<object>()));

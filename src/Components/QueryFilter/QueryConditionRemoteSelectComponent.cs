@@ -11,9 +11,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using MudBlazor;
 using Velranex.Core.Models.User;
-using Velranex.Core.Models.General.Base;
 using Velranex.Core.Models.General.BaseClasses;
-using Velranex.Core.Models.General.Base.Enums;
 
 namespace Velranex.Reporting.Views.Components.QueryFilter;
 

@@ -105,7 +105,7 @@ namespace Velranex.Reporting.Views.Components.QueryFilter
                             __builder3.OpenComponent<MudIconButton>(8);
                             __builder3.AddAttribute(9, "Color", Color.Error);
                             __builder3.AddAttribute(10, "Size", Size.Small);
-                            __builder3.AddAttribute(11, "DisableElevation", true);
+                            __builder3.AddAttribute(11, "DropShadow", false);
                             __builder3.AddAttribute(12, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M6 19c0 1.1.9 2 2 2h8c1.1 0 2-.9 2-2V7H6v12zM19 4h-3.5l-1-1h-5l-1 1H5v2h14V4z\"/>");
                             __builder3.AddAttribute(13, "Variant", Variant.Filled);
                             // The group's own delete is raised to the parent through RemoveClick;
@@ -118,7 +118,7 @@ namespace Velranex.Reporting.Views.Components.QueryFilter
                         __builder3.OpenComponent<MudIconButton>(16);
                         __builder3.AddAttribute(17, "Color", Color.Tertiary);
                         __builder3.AddAttribute(18, "Size", Size.Small);
-                        __builder3.AddAttribute(19, "DisableElevation", true);
+                        __builder3.AddAttribute(19, "DropShadow", false);
                         __builder3.AddAttribute(20, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M19 13h-6v6h-2v-6H5v-2h6V5h2v6h6v2z\"/>");
                         __builder3.AddAttribute(21, "Variant", Variant.Filled);
                         __builder3.AddAttribute(22, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => AddElement()));
@@ -160,7 +160,7 @@ namespace Velranex.Reporting.Views.Components.QueryFilter
                                     __builder4.OpenComponent<MudIconButton>(40);
                                     __builder4.AddAttribute(41, "Size", Size.Small);
                                     __builder4.AddAttribute(42, "Color", Color.Error);
-                                    __builder4.AddAttribute(43, "DisableElevation", true);
+                                    __builder4.AddAttribute(43, "DropShadow", false);
                                     __builder4.AddAttribute(44, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M6 19c0 1.1.9 2 2 2h8c1.1 0 2-.9 2-2V7H6v12zM19 4h-3.5l-1-1h-5l-1 1H5v2h14V4z\"/>");
                                     __builder4.AddAttribute(45, "Variant", Variant.Filled);
                                     __builder4.AddAttribute(46, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveElement(elementIndexCopy)));

@@ -96,7 +96,7 @@ public class SpreadsheetTable : ComponentBase
     builder.AddAttribute(4, "Items", this.data?.Rows);
     // The table pulls each page through this callback, so only the rows of the requested page are
     // held in data at any time.
-    builder.AddAttribute(5, "ServerData", new Func<TableState, Task<TableData<List<object?>>>>(this.ServerReload));
+    builder.AddAttribute(5, "ServerData", new Func<TableState, CancellationToken, Task<TableData<List<object?>>>>(this.ServerReload));
     builder.AddAttribute(6, "HeaderContent", (RenderFragment)this.RenderHeader);
     // Sequence numbers 7 to 12 are taken by the header fragment built in RenderHeader, so the row
     // template starts at 13.
@@ -245,7 +245,7 @@ public class SpreadsheetTable : ComponentBase
   /// </summary>
   /// <param name="state">The current page state</param>
   /// <returns>The interesting page</returns>
-  private async Task<TableData<List<object?>>> ServerReload(TableState state)
+  private async Task<TableData<List<object?>>> ServerReload(TableState state, CancellationToken cancellationToken)
   {
     // Page index and size become an offset, for example page 2 with 25 rows per page requests rows
     // from offset 50, count 25.
