@@ -93,6 +93,7 @@ public class ReportingPage : UiElement
         // Each query change from the editor replaces userFilter and re-renders the page, which
         // decides whether the export button is shown.
         builder.AddAttribute(8, "QueryChanged", EventCallback.Factory.Create<SpreadsheetQuery>(this, q => userFilter = q));
+        builder.AddAttribute(16, "Header", localization.GetString<ReportingLanguageModel>(x => x.Menu.Reporting));
         builder.AddComponentReferenceCapture(9, value => queryEditor = (SpreadSheetQueryEditor)value);
         builder.CloseComponent();
         // The export button needs both the Launch operation in the query editor settings and a

@@ -9,11 +9,11 @@ namespace Velranex.Host;
 public class DemoSignIn(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder)
     : AuthenticationHandler<AuthenticationSchemeOptions>(options, logger, encoder)
 {
-    public const string Scheme = "Demo";
+    public const string SchemeName = "Demo";
 
     protected override Task<AuthenticateResult> HandleAuthenticateAsync()
     {
-        ClaimsPrincipal user = new(new ClaimsIdentity([new Claim(ClaimTypes.Name, "demo")], Scheme));
-        return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(user, Scheme)));
+        ClaimsPrincipal user = new(new ClaimsIdentity([new Claim(ClaimTypes.Name, "demo")], SchemeName));
+        return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(user, SchemeName)));
     }
 }

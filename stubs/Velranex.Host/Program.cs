@@ -17,7 +17,7 @@ builder.Services.AddMudServices();
 builder.Services.AddVelranexCore();
 builder.Services.AddClinSysReporting();
 builder.Services.AddScoped(_ => new HttpClient { BaseAddress = new Uri(builder.Configuration["Reporting:BackendUrl"]!) });
-builder.Services.AddAuthentication(DemoSignIn.Scheme).AddScheme<AuthenticationSchemeOptions, DemoSignIn>(DemoSignIn.Scheme, null);
+builder.Services.AddAuthentication(DemoSignIn.SchemeName).AddScheme<AuthenticationSchemeOptions, DemoSignIn>(DemoSignIn.SchemeName, null);
 builder.Services.AddAuthorization();
 builder.Services.AddCascadingAuthenticationState();
 

@@ -70,9 +70,9 @@ namespace Velranex.Reporting.Views.Components.Columns
                     return null;
                 }
 
-                // Orderings are matched on PropertyName alone, not PropertyPath, so two leaves
-                // with the same name under different parents share one ordering.
-                Ordering ordering = target.Orderings.FirstOrDefault(o => o.PropertyName == PropertyName);
+                // Orderings are matched on the full PropertyPath, so leaves of the same name under
+                // different parents keep their own ordering.
+                Ordering ordering = target.Orderings.FirstOrDefault(o => o.PropertyName == PropertyPath);
                 return ordering?.Direction;
             }
 
@@ -81,7 +81,7 @@ namespace Velranex.Reporting.Views.Components.Columns
                 // Orderings is created on first write so the getter can keep treating null as
                 // unsorted.
                 target.Orderings ??= new List<Ordering>();
-                Ordering ordering = target.Orderings.FirstOrDefault(o => o.PropertyName == PropertyName);
+                Ordering ordering = target.Orderings.FirstOrDefault(o => o.PropertyName == PropertyPath);
 
                 if (ordering == null)
                 {
@@ -94,7 +94,7 @@ namespace Velranex.Reporting.Views.Components.Columns
                         target.Orderings.Add(new Ordering
                         {
                             Direction = value.Value,
-                            PropertyName = PropertyName,
+                            PropertyName = PropertyPath,
                             Cardinality = cardinality
                         });
                     }

@@ -550,8 +550,9 @@ namespace Velranex.Reporting.Views.Components.Editors
                 return;
             }
 
-            // After deletion the target is reset to the default root, and OnTargetChanged rebuilds
-            // the column list from it.
+            // After deletion the editor starts a new, unsaved template with the default root, and
+            // OnTargetChanged rebuilds the column list from it.
+            ReportTemplate = new ReportTemplate();
             MultiTarget newTarget = new() { TypeName = TargetConnections[0].LeftSideTypeName, QueryTypeName = TargetConnections[0].LeftSideTypeName, TargetDisplayName = TargetConnections[0].LeftSideDisplayName };
             OnTargetChanged(newTarget);
         }
