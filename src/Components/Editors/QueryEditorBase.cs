@@ -535,7 +535,7 @@ namespace Velranex.Reporting.Views.Components.Editors
         /// The confirmation text includes the localized template name, read before the dialog
         /// opens.
         /// </summary>
-        private async Task Delete()
+        protected virtual async Task Delete()
         {
             string templateName = LocalizationService.GetString(ReportTemplate.Name);
 

@@ -116,6 +116,16 @@ public partial class SpreadSheetQueryEditor : QueryEditorBase
     }
 
     /// <summary>
+    /// Loads the base Delete
+    /// </summary>
+    protected override async Task Delete()
+    {
+        await base.Delete();
+
+        await QueryChanged.InvokeAsync(GetSpreadsheetQuery());
+    }
+
+    /// <summary>
     /// Method that is invoked, if the target has changed
     /// </summary>
     /// <param name="target"></param>

@@ -59,13 +59,20 @@ namespace Velranex.Reporting.Views.Components.QueryFilter
         private Dictionary<string, object> CreateQueryFilterComponentParameters(int elementIndex,
             QueryFilterDto queryFilter)
         {
-            return new Dictionary<string, object>
+            Dictionary<string, object> parameters = new Dictionary<string, object>
             {
                 { "QueryConditions", QueryConditions },
                 { "QueryFilter", queryFilter },
                 { "RemoveClick", EventCallback.Factory.Create(this, () => ResetElement(elementIndex)) },
                 { "QueryFilterChanged", EventCallback.Factory.Create<QueryFilterDto>(this, (f) => ChangeElement(elementIndex, f)) }
             };
+            // Conditions and groups report the edits they make in place through FilterUpdated; an
+            // empty slot has no such parameter.
+            if (queryFilter is not NoFilterDto)
+            {
+                parameters.Add("FilterUpdated", FilterUpdated);
+            }
+            return parameters;
         }
 
         /// <summary>
