@@ -64,6 +64,16 @@ public class ColumnTreeAndFilterRulesTests
 
         city.SetChecked(false);
         Assert.Empty(target.Orderings!);
+
+        // Columns of one name under different parents keep their own sort, sent by full path.
+        TreeViewColumnData billing = new(target, null!, new PropertyMeta { TypeName = "Address", Properties = { ["Street"] = Leaf() } }, "Billing");
+        TreeViewColumnData billingStreet = billing.Children.Single();
+        billingStreet.SetChecked(true);
+        billingStreet.OrderDirectionChanged();
+        street.OrderDirectionChanged();
+        street.OrderDirectionChanged();
+        Assert.Equal(OrderDirection.Ascending, billingStreet.OrderDirection);
+        Assert.Equal(["Billing.Street", "Street"], target.Orderings!.Select(o => o.PropertyName));
     }
 
     [Fact]
