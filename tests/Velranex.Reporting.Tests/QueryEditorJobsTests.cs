@@ -224,7 +224,11 @@ public class QueryEditorJobsTests(ReportingServerFixture server) : IClassFixture
         await using ModuleTestContext ctx = new(server.Client);
         var page = Open(ctx);
         Tick(page, "Name");
-        IElement NoFilter(int i = 0) => page.FindComponents<NoFilterComponent>()[i].Find("div.mud-select");
+        IElement NoFilter(int i = 0)
+        {
+            Until(page, () => Assert.True(page.FindComponents<NoFilterComponent>().Count > i));
+            return page.FindComponents<NoFilterComponent>()[i].Find("div.mud-select");
+        }
         IRenderedComponent<QueryConditionComponent> Condition(int i = 0) => page.FindComponents<QueryConditionComponent>()[i];
         void Conditions(int count) => Until(page, () => Assert.Equal(count, page.FindComponents<QueryConditionComponent>().Count));
 
