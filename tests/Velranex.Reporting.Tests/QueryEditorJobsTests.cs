@@ -1,6 +1,7 @@
 using System.Globalization;
 using AngleSharp.Dom;
 using Bunit;
+using Bunit.Rendering;
 using ClosedXML.Excel;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
@@ -21,7 +22,38 @@ public class QueryEditorJobsTests(ReportingServerFixture server) : IClassFixture
 
     private static void Until(IRenderedComponent<IComponent> cut, Action assertion) => cut.WaitForAssertion(assertion, Wait);
 
-    private static IElement Button(IRenderedComponent<IComponent> scope, string title) => scope.Find($"button[title='{title}']");
+    /// <summary>Retries an assertion that reads what no render reports, such as the items of a list opened for it.</summary>
+    private static void Eventually(Action assertion)
+    {
+        DateTime end = DateTime.UtcNow + Wait;
+        while (true)
+        {
+            try
+            {
+                assertion();
+                return;
+            }
+            catch (Exception) when (DateTime.UtcNow < end)
+            {
+                Thread.Sleep(50);
+            }
+        }
+    }
+
+    /// <summary>The first element of the selector, once it is rendered.</summary>
+    private static IElement Find(IRenderedComponent<IComponent> scope, string selector)
+    {
+        Until(scope, () => Assert.NotEmpty(scope.FindAll(selector)));
+        return scope.Find(selector);
+    }
+
+    private static IRenderedComponent<TComponent> Rendered<TComponent>(IRenderedComponent<IComponent> scope) where TComponent : IComponent
+    {
+        Until(scope, () => Assert.True(scope.HasComponent<TComponent>()));
+        return scope.FindComponent<TComponent>();
+    }
+
+    private static IElement Button(IRenderedComponent<IComponent> scope, string title) => Find(scope, $"button[title='{title}']");
 
     /// <summary>The tree row of a column: the first in the scope, as a target's own columns come before its children's.</summary>
     private static IElement Column(IRenderedComponent<IComponent> scope, string label)
@@ -31,7 +63,18 @@ public class QueryEditorJobsTests(ReportingServerFixture server) : IClassFixture
         return Row()!;
     }
 
-    private static void Tick(IRenderedComponent<IComponent> scope, string label) => Column(scope, label).QuerySelector("input.mud-checkbox-input")!.Change(true);
+    /// <summary>Ticks a column; a box that a finished column load replaced in the meantime is found and ticked again.</summary>
+    private static void Tick(IRenderedComponent<IComponent> scope, string label)
+    {
+        try
+        {
+            Column(scope, label).QuerySelector("input.mud-checkbox-input")!.ChangeAsync(new ChangeEventArgs { Value = true }).GetAwaiter().GetResult();
+        }
+        catch (UnknownEventHandlerIdException)
+        {
+            Tick(scope, label);
+        }
+    }
 
     private static IElement SortButton(IRenderedComponent<IComponent> scope, string label) => Column(scope, label).QuerySelector("button.ml-2:not([title])")!;
 
@@ -119,7 +162,7 @@ public class QueryEditorJobsTests(ReportingServerFixture server) : IClassFixture
         await using ModuleTestContext ctx = new(server.Client);
         var page = Open(ctx);
         IElement Root() => page.FindComponent<Datasource>().Find("div.mud-select");
-        IElement NoFilter() => page.FindComponent<NoFilterComponent>().Find("div.mud-select");
+        IElement NoFilter() => Find(Rendered<NoFilterComponent>(page), "div.mud-select");
         int AddButtonsOfRoot() => page.FindComponent<Datasource>().Find("div.mud-treeview-item-content").QuerySelectorAll("button[title='Add data source']").Length;
         Assert.Equal(["Customer", "Order", "Survey"], Offered(ctx, Root()));
 
@@ -154,11 +197,11 @@ public class QueryEditorJobsTests(ReportingServerFixture server) : IClassFixture
         Pick(ctx, Root(), "Survey");
         Until(page, () => Assert.Equal(2, page.FindComponent<Datasource>().FindAll("div.mud-select[id]").Count));
         Column(page, "Score");
-        Assert.Equal(["AND", "OR", "Score at least"], Offered(ctx, NoFilter()));
+        Eventually(() => Assert.Equal(["AND", "OR", "Score at least"], Offered(ctx, NoFilter())));
         Pick(ctx, page.FindComponent<Datasource>().FindAll("div.mud-select[id]")[1], "2 - Delivery feedback");
         Column(page, "Carrier");
         Assert.DoesNotContain("Score", page.FindComponent<ColumnSelector>().Markup);
-        Assert.Equal(["AND", "OR", "Delivered on time", "Carrier is"], Offered(ctx, NoFilter()));
+        Eventually(() => Assert.Equal(["AND", "OR", "Delivered on time", "Carrier is"], Offered(ctx, NoFilter())));
     }
 
     [Fact]
@@ -227,7 +270,7 @@ public class QueryEditorJobsTests(ReportingServerFixture server) : IClassFixture
         IElement NoFilter(int i = 0)
         {
             Until(page, () => Assert.True(page.FindComponents<NoFilterComponent>().Count > i));
-            return page.FindComponents<NoFilterComponent>()[i].Find("div.mud-select");
+            return Find(page.FindComponents<NoFilterComponent>()[i], "div.mud-select");
         }
         IRenderedComponent<QueryConditionComponent> Condition(int i = 0) => page.FindComponents<QueryConditionComponent>()[i];
         void Conditions(int count) => Until(page, () => Assert.Equal(count, page.FindComponents<QueryConditionComponent>().Count));
@@ -325,11 +368,11 @@ public class QueryEditorJobsTests(ReportingServerFixture server) : IClassFixture
 
         // Paging through the twelve orders.
         Button(editor.FindComponents<Datasource>()[1], "Remove data source").Click();
-        Until(editor, () => Assert.Single(editor.FindComponents<Datasource>()));
+        Until(editor, () => Assert.Single(editor.FindComponents<ColumnSelector>()));
         Pick(ctx, editor.FindComponent<Datasource>().Find("div.mud-select"), "Order");
-        Tick(editor, "Order no.");
+        Tick(editor.FindComponent<ColumnSelector>(), "Order no.");
         Assert.Equal("A-101", Run(editor, 12)[0][0]);
-        editor.Find("button[aria-label='Next page']").Click();
+        Find(editor, "button[aria-label='Next page']").Click();
         Until(editor, () => Assert.Equal(["D-111", "B-112"], Rows(editor).Select(r => r[0])));
         Assert.Contains("11-12 / 12", editor.Markup);
         IElement pageSize = editor.FindComponent<MudTablePager>().Find("div.mud-select");
@@ -362,7 +405,7 @@ public class QueryEditorJobsTests(ReportingServerFixture server) : IClassFixture
         SortButton(page, "Customer name").Click();
         AddChild(page, 0);
         Tick(page.FindComponents<ColumnSelector>()[1], "Order no.");
-        Pick(ctx, page.FindComponent<NoFilterComponent>().Find("div.mud-select"), "Active is");
+        Pick(ctx, Find(Rendered<NoFilterComponent>(page), "div.mud-select"), "Active is");
         Until(page, () => Assert.Contains("(2/50)", page.Markup));
 
         // Save as needs a name.
@@ -394,7 +437,7 @@ public class QueryEditorJobsTests(ReportingServerFixture server) : IClassFixture
         // Load lists the saved queries and brings back sources, columns, caption, sort and filter.
         Button(page, "Load query").Click();
         Dialog<LoadTemplateDialog>();
-        List<string> saved = Offered(ctx, ctx.Dialogs.Find("div.mud-select"));
+        List<string> saved = Offered(ctx, Find(ctx.Dialogs, "div.mud-select"));
         Assert.Contains(name + " v2", saved);
         Assert.DoesNotContain(name, saved);
         Pick(ctx, ctx.Dialogs.Find("div.mud-select"), name + " v2");
