@@ -109,17 +109,14 @@ internal class QueryEngine(ReportingData data)
             .Where(e => key != null && Text(Plain(Read(e, connection.RightKey))) == key && Passes(e, child.Condition)), child);
     }
 
-    /// <summary>Sorts by the target's orderings (lowest Cardinality first), each matched to a column by path or last path step.</summary>
+    /// <summary>Sorts by the target's orderings (lowest Cardinality first), each naming a property path.</summary>
     private static IEnumerable<JObject> Sort(IEnumerable<JObject> entities, Target target)
     {
         IOrderedEnumerable<JObject>? sorted = null;
         IComparer<JToken?> comparer = Comparer<JToken?>.Create((a, b) => CompareValues(Plain(a), Plain(b)));
         foreach (Ordering ordering in (target.Orderings ?? []).OrderBy(o => o.Cardinality))
         {
-            string path = target.ColumnNames.Keys.FirstOrDefault(k => k == ordering.PropertyName)
-                ?? target.ColumnNames.Keys.FirstOrDefault(k => k.Split('.')[^1] == ordering.PropertyName)
-                ?? ordering.PropertyName;
-            Func<JObject, JToken?> key = e => Read(e, path);
+            Func<JObject, JToken?> key = e => Read(e, ordering.PropertyName);
             bool descending = ordering.Direction == OrderDirection.Descending;
             sorted = sorted == null
                 ? (descending ? entities.OrderByDescending(key, comparer) : entities.OrderBy(key, comparer))

@@ -154,11 +154,12 @@ public static class ReportingServerEndpoints
         {
             for (int i = 0; i < values.Count; i++)
             {
-                sheet.Cell(row, i + 1).Value = QueryEngine.Plain(values[i]) switch
+                object? value = QueryEngine.Plain(values[i]);
+                sheet.Cell(row, i + 1).Value = value switch
                 {
                     null => Blank.Value,
                     bool b => b,
-                    long or int or double or decimal or float => Convert.ToDouble(QueryEngine.Plain(values[i])),
+                    long or int or double or decimal or float => Convert.ToDouble(value),
                     object other => QueryEngine.Text(other)
                 };
             }

@@ -18,7 +18,7 @@ public abstract class ReportingHttpService(HttpClient http)
         using HttpRequestMessage request = new(method, Api + url);
         if (body != null)
         {
-            request.Content = new StringContent(ReportingJson.Serialize(body), Encoding.UTF8, "application/json");
+            request.Content = JsonContent(body);
         }
         using HttpResponseMessage response = await Http.SendAsync(request);
         if (!response.IsSuccessStatusCode)
@@ -38,7 +38,7 @@ public abstract class ReportingHttpService(HttpClient http)
     /// </summary>
     protected async Task<(Stream? stream, string contentType, string? fileName)> PostForFile<TBody>(string url, TBody body)
     {
-        HttpResponseMessage response = await Http.PostAsync(Api + url, new StringContent(ReportingJson.Serialize(body), Encoding.UTF8, "application/json"));
+        HttpResponseMessage response = await Http.PostAsync(Api + url, JsonContent(body));
         if (!response.IsSuccessStatusCode)
         {
             return (null, string.Empty, null);
@@ -47,6 +47,8 @@ public abstract class ReportingHttpService(HttpClient http)
         return (await response.Content.ReadAsStreamAsync(), headers.ContentType?.MediaType ?? "application/octet-stream",
             headers.ContentDisposition?.FileNameStar ?? headers.ContentDisposition?.FileName?.Trim('"'));
     }
+
+    private static StringContent JsonContent<TBody>(TBody body) => new(ReportingJson.Serialize(body), Encoding.UTF8, "application/json");
 
     protected static Task Notify(Func<BackendResult, Task>? callback, bool ok) =>
         callback?.Invoke(new BackendResult { IsSuccessful = ok }) ?? Task.CompletedTask;

@@ -45,7 +45,6 @@ namespace Velranex.Core.Models.General
     public class BackendResult
     {
         public bool IsSuccessful { get; set; }
-        public string? Message { get; set; }
     }
 }
 
