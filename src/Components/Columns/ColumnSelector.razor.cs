@@ -147,8 +147,8 @@ public partial class ColumnSelector : FendaRaComponentBase
     {
         //first checks if the number of columns in all exceeds the maximum number off columns
 
-        //sum of all columns that will be selected | not actually the sum if the entire colum tree has already been selected
-        if (treeViewColumns.Select(item => item.GetAllSelectableDescenants().Count()).Sum() + RootTarget.GetSumOfSelectedColumns() > MAX_COLUMN_NUMBER)
+        //sum of the columns that are selected and of those that will be added
+        if (treeViewColumns.Select(item => item.GetAllSelectableDescenants().Count(d => !d.IsChecked)).Sum() + RootTarget.GetSumOfSelectedColumns() > MAX_COLUMN_NUMBER)
         {
             PopupService.ShowMessageDialog<ReportingLanguageModel>(DialogType.Error, x => x.QueryEditor.MaxColumnCount, MAX_COLUMN_NUMBER);
             shouldRender = true;
@@ -192,10 +192,10 @@ public partial class ColumnSelector : FendaRaComponentBase
         }
         if (value.HasValue && value.Value)
         {
-            // A parent node adds all its selectable descendants at once, so the check uses the sum
+            // A parent node adds all its unselected descendants at once, so the check uses the sum
             // and allows exactly fifty; a leaf adds one column, so it is refused once fifty are
             // already selected.
-            if ((item.HasChild && item.GetAllSelectableDescenants().Count() + RootTarget.GetSumOfSelectedColumns() > MAX_COLUMN_NUMBER)
+            if ((item.HasChild && item.GetAllSelectableDescenants().Count(d => !d.IsChecked) + RootTarget.GetSumOfSelectedColumns() > MAX_COLUMN_NUMBER)
                || (!item.HasChild && (RootTarget.GetSumOfSelectedColumns()) >= MAX_COLUMN_NUMBER)) 
             {
                 PopupService.ShowMessageDialog<ReportingLanguageModel>(DialogType.Error, x => x.QueryEditor.MaxColumnCount, MAX_COLUMN_NUMBER);

@@ -36,6 +36,10 @@ namespace Velranex.Reporting.Views.Components.Columns
                         Children.Add(new TreeViewColumnData(target, this, complexSub.Value, complexSub.Key));
                     }
                 }
+
+                // A saved child sets this node's state before its later siblings exist, so the
+                // state is taken again from all children once they are built.
+                IsChecked = HasChild && Children.All(c => c.IsChecked);
             }
 
             if (!HasChild)
