@@ -152,11 +152,10 @@ public partial class Datasource : ClinSysComponentBase
             templateList = data ?? new List<DescribedEntity>();
             if (templateList.Count > 0)
             {
-                // A stored TemplateId that is no longer in the list falls back to the first
-                // template. It is only written back when it was null, so a stale id is kept on the
-                // target even though the first template is shown.
+                // A missing TemplateId, or one that is no longer in the list, falls back to the
+                // first template, and the target takes that template's id.
                 selectedTemplate = templateList.FirstOrDefault(t => t.EntryId == Target.TemplateId) ?? templateList[0];
-                if (Target.TemplateId == null)
+                if (Target.TemplateId != selectedTemplate.EntryId)
                 {
                     Target.TemplateId = selectedTemplate.EntryId;
                 }
