@@ -34,9 +34,10 @@ namespace Velranex.Reporting.Views.Components.QueryFilter
         /// <summary>
         /// Ensures ConditionParameter.Value is never left null: each branch either reads the
         /// existing value into the local editor field or seeds a default and stores it back, so the
-        /// parent sees a value even if the user never edits.
+        /// parent sees a value even if the user never edits. Runs on every parameter pass, so a
+        /// component reused for another parameter shows that parameter's value.
         /// </summary>
-        protected override void OnInitialized()
+        protected override void OnParametersSet()
         {
             switch (ConditionParameter.ValueType)
             {
@@ -58,7 +59,8 @@ namespace Velranex.Reporting.Views.Components.QueryFilter
                         ConditionParameter.Value = dateValue;
                     }
                     else
-                        dateValue = Convert.ToDateTime(ConditionParameter.Value);
+                        // A date picked earlier is stored as a DateTimeOffset, which Convert cannot read.
+                        dateValue = ConditionParameter.Value is DateTimeOffset pickedDate ? pickedDate.DateTime : Convert.ToDateTime(ConditionParameter.Value);
 
                     break;
                 case ParameterValueType.QueryTime:
@@ -70,7 +72,13 @@ namespace Velranex.Reporting.Views.Components.QueryFilter
                         ConditionParameter.Value = timeValue;
                     }
                     else
-                        timeValue = Convert.ToDateTime(ConditionParameter.Value).TimeOfDay;
+                        // The seed is a TimeSpan and a picked time a DateTimeOffset; Convert reads neither.
+                        timeValue = ConditionParameter.Value switch
+                        {
+                            TimeSpan time => time,
+                            DateTimeOffset pickedTime => pickedTime.TimeOfDay,
+                            _ => Convert.ToDateTime(ConditionParameter.Value).TimeOfDay
+                        };
 
                     break;
                 default:
@@ -108,22 +116,23 @@ namespace Velranex.Reporting.Views.Components.QueryFilter
 
         private async Task DateChanged()
         {
-            // Wraps the picked date with the local offset that applies now, not the offset on the
-            // picked date; across a daylight-saving change these differ by the shift. A cleared
-            // picker stores default, which boxes as null.
-            ConditionParameter.Value = dateValue.HasValue ? new DateTimeOffset(dateValue.Value, TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow)) : default;
+            // Wraps the picked date with the local offset on that date, so a date across a
+            // daylight-saving change keeps its own offset. A cleared picker stores default, which
+            // boxes as null.
+            ConditionParameter.Value = dateValue.HasValue ? new DateTimeOffset(dateValue.Value, TimeZoneInfo.Local.GetUtcOffset(dateValue.Value)) : default;
 
             await ConditionParameterUpdated.InvokeAsync((ParameterIndex, ConditionParameter.Value));
         }
 
         /// <summary>
         /// Runs when the picker closes; the intermediate TimeValueChanged only updates the local
-        /// field, so nothing is reported until then.
+        /// field, so nothing is reported until then. The time is stored on today's date with its
+        /// local offset, since on the first day of year one a zone east of UTC has no valid instant.
         /// </summary>
         private async Task TimeChanged()
         {
             ConditionParameter.Value = timeValue.HasValue
-                ? new DateTimeOffset(new DateTime(timeValue.Value.Ticks), TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow))
+                ? new DateTimeOffset(DateTime.Today.Add(timeValue.Value))
                 : default;
 
             await ConditionParameterUpdated.InvokeAsync((ParameterIndex, ConditionParameter.Value));
@@ -200,7 +209,7 @@ namespace Velranex.Reporting.Views.Components.QueryFilter
                             inputItemBuilder.OpenComponent<Velranex.Core.Views.Components.General.DynamicInput.DynamicInput>(38);
                             inputItemBuilder.AddAttribute(39, "Variant", Variant.Outlined);
                             // The generic input's type comes from the parameter, so it must agree
-                            // with the initial value chosen in OnInitialized.
+                            // with the initial value chosen in OnParametersSet.
                             inputItemBuilder.AddAttribute(40, "InputType", QueryFilterHelper.GetQueryParameterType(ConditionParameter));
                             inputItemBuilder.AddAttribute(41, "Value", parameterValue);
                             inputItemBuilder.AddAttribute(42, "ValueChanged",

@@ -70,10 +70,10 @@ public static class QueryFilterHelper
     /// <returns>The initial value for the query parameter.</returns>
     public static object GetInitialValue(ConditionParameter queryParameter)
     {
-        // The date and time defaults were captured once, when the class was initialized, so they
-        // hold that moment and not the current time. Integer defaults to a long 0, not an int. A
-        // value type absent from the table throws KeyNotFoundException.
-        return initialValues[queryParameter.ValueType];
+        // The date and time defaults are taken now, not from the table, which holds the moment the
+        // class was initialized. Integer defaults to a long 0, not an int. A value type absent
+        // from the table throws KeyNotFoundException.
+        return initialValues[queryParameter.ValueType] is DateTime ? DateTime.Now : initialValues[queryParameter.ValueType];
     }
 
     /// <summary>

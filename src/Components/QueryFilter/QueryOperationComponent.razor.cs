@@ -22,10 +22,10 @@ namespace Velranex.Reporting.Views.Components.QueryFilter
         [Parameter] public EventCallback FilterUpdated { get; set; }
 
         /// <summary>
-        /// The DTO is resolved once at initialization; a later change to the QueryFilter parameter
-        /// is not picked up here.
+        /// The DTO is resolved on every parameter pass, so a component reused at a position whose
+        /// element changed shows and edits the group now there.
         /// </summary>
-        protected override void OnInitialized()
+        protected override void OnParametersSet()
         {
             operationDto = GetFilterAs<OperationDto>(QueryFilter);
         }
