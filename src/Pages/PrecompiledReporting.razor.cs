@@ -185,8 +185,8 @@ public class PrecompiledReporting : UiElement
         {
             return;
         }
-        // The loading overlay is shown while the Excel request runs. The flag is reset after the
-        // awaited call returns.
+        // The loading overlay is shown while the Excel request runs. The flag is reset once the
+        // call has ended, also when it throws.
         isLoading = true;
         
         var report = new PrecompiledReport
@@ -195,8 +195,14 @@ public class PrecompiledReporting : UiElement
             Parameters = parameters.ToDictionary(x => x.Key, x => x.Value?.ToString() ?? throw new Exception("A parameter may not be null!"))
         };
 
-        await ReportingService.GetPrecompiledExcel(report);
-        isLoading = false;
+        try
+        {
+            await ReportingService.GetPrecompiledExcel(report);
+        }
+        finally
+        {
+            isLoading = false;
+        }
     }
     
     /// <summary>

@@ -250,7 +250,9 @@ public class SpreadsheetTable : ComponentBase
     // Page index and size become an offset, for example page 2 with 25 rows per page requests rows
     // from offset 50, count 25.
     this.data = await this.DatasetUpdater(state.Page * state.PageSize, state.PageSize);
-    // A null result yields an empty page; a missing total is reported as zero items.
-    return new TableData<List<object?>>() { Items = this.data?.Rows ?? [], TotalItems = (int?)this.TotalRowCount ?? 0 };
+    // A null result yields an empty page. Without a total, the rows up to this page are reported,
+    // plus one while the page is full, so the pager still offers the next page.
+    List<List<object?>> rows = this.data?.Rows ?? [];
+    return new TableData<List<object?>>() { Items = rows, TotalItems = (int?)this.TotalRowCount ?? state.Page * state.PageSize + rows.Count + (rows.Count == state.PageSize ? 1 : 0) };
   }
 }
