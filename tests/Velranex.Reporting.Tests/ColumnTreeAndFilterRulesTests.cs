@@ -41,6 +41,11 @@ public class ColumnTreeAndFilterRulesTests
 
         // A saved column starts checked when the tree is built again.
         Assert.True(new TreeViewColumnData(target, null!, Address(), "Address").Children.Last().IsChecked);
+
+        // A group whose first child is saved and a later one not is built partly, not fully, checked.
+        TreeViewColumnData rebuilt = new(new MultiTarget { ColumnNames = { ["Address.Street"] = new LocalizedString() } }, null!, Address(), "Address");
+        Assert.False(rebuilt.IsChecked);
+        Assert.True(rebuilt.HasPartialChildSelection());
     }
 
     [Fact]

@@ -4,13 +4,19 @@ using Bunit;
 using Bunit.Rendering;
 using ClosedXML.Excel;
 using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using MudBlazor;
+using Velranex.Core.Views.Components.General;
+using Velranex.Reporting.Interfaces;
+using Velranex.Reporting.Models.Common;
 using Velranex.Reporting.Models.Query;
+using Velranex.Reporting.Models.ReportTemplate;
 using Velranex.Reporting.Views.Components.Columns;
 using Velranex.Reporting.Views.Components.Datasources;
 using Velranex.Reporting.Views.Components.Editors;
 using Velranex.Reporting.Views.Components.QueryFilter;
+using Velranex.Reporting.Views.Components.Result;
 using Velranex.Reporting.Views.Pages;
 
 namespace Velranex.Reporting.Tests;
@@ -202,6 +208,15 @@ public class QueryEditorJobsTests(ReportingServerFixture server) : IClassFixture
         Column(page, "Carrier");
         Assert.DoesNotContain("Score", page.FindComponent<ColumnSelector>().Markup);
         Eventually(() => Assert.Equal(["AND", "OR", "Delivered on time", "Carrier is"], Offered(ctx, NoFilter())));
+
+        // A loaded query whose template the type no longer has takes the first template, the one shown.
+        string stale = "Stale " + Guid.NewGuid().ToString("N")[..8];
+        await ctx.Services.GetRequiredService<IReportTemplateService>().Create(new ReportTemplate { Name = new() { ["en"] = stale }, Target = new MultiTarget { TypeName = "Survey", TemplateId = 99 }, ColumnList = new() });
+        Button(page, "Load query").Click();
+        Pick(ctx, Find(ctx.Dialogs, "div.mud-select"), stale);
+        Until(ctx.Dialogs, () => Assert.Contains(stale, ctx.Dialogs.Markup));
+        ctx.Dialogs.FindAll("button").First(b => b.TextContent.Trim() == "Ok").Click();
+        Until(page, () => Assert.Equal(1, page.FindComponent<SpreadSheetQueryEditor>().Instance.GetSpreadsheetQuery()!.Target.TemplateId));
     }
 
     [Fact]
@@ -334,6 +349,57 @@ public class QueryEditorJobsTests(ReportingServerFixture server) : IClassFixture
         Assert.Equal(["Alder Tools", "Elm Logistics"], Run(page, 2).Select(r => r[0]));
         Choose(ctx, Condition(1).Find("input"), "Dor", "Dormant");
         Assert.Equal(["Cedar Media"], Run(page, 1).Select(r => r[0]));
+
+        // AND of grade, a group with Active, an empty group, a picked date and a time picked east
+        // of UTC; removing the grade moves each element up one place, each keeping its content.
+        int NoFilters() => page.FindComponents<NoFilterComponent>().Count;
+        Button(Condition(1), "Delete").Click();
+        Until(page, () => Assert.Equal(1, NoFilters()));
+        Pick(ctx, NoFilter(0), "OR");
+        Until(page, () => Assert.Equal(2, NoFilters()));
+        Pick(ctx, NoFilter(0), "Active is");
+        Conditions(3);
+        var and = page.FindComponents<QueryOperationComponent>()[0];
+        for (int added = 2; added <= 4; added++)
+        {
+            Button(and, "Add").Click();
+            Until(page, () => Assert.Equal(added, NoFilters()));
+        }
+        Pick(ctx, NoFilter(1), "OR");
+        Until(page, () => Assert.Equal(5, NoFilters()));
+        Pick(ctx, NoFilter(3), "Customer since on or after");
+        Conditions(4);
+        Pick(ctx, NoFilter(3), "Opens at or before");
+        Conditions(5);
+        Until(page, () => Assert.Equal(2, page.FindComponents<VelranexDateTimePicker>().Count));
+        var pickers = page.FindComponents<VelranexDateTimePicker>();
+        await pickers[0].InvokeAsync(async () =>
+        {
+            await pickers[0].Instance.DateValueChanged.InvokeAsync(new DateTime(2019, 7, 15));
+            await pickers[0].Instance.PickerClosed.InvokeAsync();
+        });
+        string? zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            await pickers[1].InvokeAsync(async () =>
+            {
+                await pickers[1].Instance.TimeValueChanged.InvokeAsync(new TimeSpan(0, 30, 0));
+                await pickers[1].Instance.PickerClosed.InvokeAsync();
+            });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
+        and.FindAll("div.mud-treeview-item-content").First(d => d.QuerySelector("p")?.TextContent.Trim() == "1").QuerySelector("button[title='Delete']")!.Click();
+        Conditions(4);
+        Until(page, () => Assert.Equal(3, NoFilters()));
+        pickers = page.FindComponents<VelranexDateTimePicker>();
+        Assert.Equal(new DateTime(2019, 7, 15), pickers[0].Instance.DateValue);
+        Assert.Equal(new TimeSpan(0, 30, 0), pickers[1].Instance.TimeValue);
     }
 
     [Fact]
@@ -379,6 +445,12 @@ public class QueryEditorJobsTests(ReportingServerFixture server) : IClassFixture
         Assert.Equal(["10", "25", "50", "100"], Offered(ctx, pageSize));
         Pick(ctx, pageSize, "25");
         Until(editor, () => Assert.Equal(12, Rows(editor).Count));
+
+        // Without a total row count the table still pages on.
+        var table = ctx.Render<SpreadsheetTable>(p => p.Add(t => t.DatasetUpdater, (offset, limit) => editor.Instance.GetSpreadsheetDataset(offset, limit)));
+        Until(table, () => Assert.Equal(10, Rows(table).Count));
+        Find(table, "button[aria-label='Next page']").Click();
+        Until(table, () => Assert.Equal(["D-111", "B-112"], Rows(table).Select(r => r[0])));
     }
 
     [Fact]
