@@ -135,35 +135,35 @@ namespace Velranex.Reporting.Views.Components.Editors
         /// The sequence numbers passed to the builder must stay fixed for each source position so
         /// Blazor can match nodes between renders. Name and description lines appear only when set.
         /// </summary>
-        protected RenderFragment Toolbar => __builder =>
+        protected RenderFragment Toolbar => builder =>
         {
-            __builder.OpenComponent<MudToolBar>(0);
-            __builder.AddAttribute(1, "Gutters", false);
-            __builder.AddAttribute(2, "Dense", true);
-            __builder.AddAttribute(3, "ChildContent", (RenderFragment)ToolbarButtons);
-            __builder.CloseComponent();
+            builder.OpenComponent<MudToolBar>(0);
+            builder.AddAttribute(1, "Gutters", false);
+            builder.AddAttribute(2, "Dense", true);
+            builder.AddAttribute(3, "ChildContent", (RenderFragment)ToolbarButtons);
+            builder.CloseComponent();
 
             if (ReportTemplate.Name != null)
             {
-                __builder.OpenComponent<MudText>(4);
-                __builder.AddAttribute(5, "Typo", Typo.input);
-                __builder.AddAttribute(6, "ChildContent", (RenderFragment)(__builder2 =>
+                builder.OpenComponent<MudText>(4);
+                builder.AddAttribute(5, "Typo", Typo.input);
+                builder.AddAttribute(6, "ChildContent", (RenderFragment)(textBuilder =>
                 {
-                    __builder2.OpenElement(7, "strong");
-                    __builder2.AddContent(8, LocalizationService.GetString(ReportTemplate.Name));
-                    __builder2.CloseElement();
+                    textBuilder.OpenElement(7, "strong");
+                    textBuilder.AddContent(8, LocalizationService.GetString(ReportTemplate.Name));
+                    textBuilder.CloseElement();
                 }));
-                __builder.CloseComponent();
+                builder.CloseComponent();
             }
             if (ReportTemplate.Description != null)
             {
-                __builder.OpenComponent<MudText>(9);
-                __builder.AddAttribute(10, "Typo", Typo.body2);
-                __builder.AddAttribute(11, "ChildContent", (RenderFragment)(__builder2 =>
+                builder.OpenComponent<MudText>(9);
+                builder.AddAttribute(10, "Typo", Typo.body2);
+                builder.AddAttribute(11, "ChildContent", (RenderFragment)(textBuilder =>
                 {
-                    __builder2.AddContent(12, LocalizationService.GetString(ReportTemplate.Description));
+                    textBuilder.AddContent(12, LocalizationService.GetString(ReportTemplate.Description));
                 }));
-                __builder.CloseComponent();
+                builder.CloseComponent();
             }
         };
 
@@ -171,129 +171,129 @@ namespace Velranex.Reporting.Views.Components.Editors
         /// Run and New are always shown. Load, Save, Save as and Delete depend on the operations
         /// allowed in the query editor UI settings.
         /// </summary>
-        private void ToolbarButtons(RenderTreeBuilder __builder)
+        private void ToolbarButtons(RenderTreeBuilder builder)
         {
-            __builder.OpenComponent<MudIconButton>(0);
-            __builder.AddAttribute(1, "Icon", RunQueryIcon);
-            __builder.AddAttribute(2, "Variant", Variant.Filled);
-            __builder.AddAttribute(3, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, RunQuery));
-            __builder.AddAttribute(4, "Color", Color.Success);
-            __builder.AddAttribute(5, "Title", LocalizationService.GetString<ReportingLanguageModel>(x => x.QueryEditor.RunQuery));
-            __builder.CloseComponent();
+            builder.OpenComponent<MudIconButton>(0);
+            builder.AddAttribute(1, "Icon", RunQueryIcon);
+            builder.AddAttribute(2, "Variant", Variant.Filled);
+            builder.AddAttribute(3, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, RunQuery));
+            builder.AddAttribute(4, "Color", Color.Success);
+            builder.AddAttribute(5, "Title", LocalizationService.GetString<ReportingLanguageModel>(x => x.QueryEditor.RunQuery));
+            builder.CloseComponent();
 
             if (IsOperationAvailable<ReportingUiSettingsModel>(x => x.QueryEditor?.Operations, UiOperation.Load))
             {
-                __builder.OpenComponent<MudIconButton>(6);
-                __builder.AddAttribute(7, "Icon", LoadQueryIcon);
-                __builder.AddAttribute(8, "Variant", Variant.Outlined);
-                __builder.AddAttribute(9, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Load()));
-                __builder.AddAttribute(10, "Class", "ml-1");
-                __builder.AddAttribute(11, "Color", Color.Info);
-                __builder.AddAttribute(12, "Title", LocalizationService.GetString<ReportingLanguageModel>(x => x.QueryEditor.LoadQuery));
-                __builder.CloseComponent();
+                builder.OpenComponent<MudIconButton>(6);
+                builder.AddAttribute(7, "Icon", LoadQueryIcon);
+                builder.AddAttribute(8, "Variant", Variant.Outlined);
+                builder.AddAttribute(9, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Load()));
+                builder.AddAttribute(10, "Class", "ml-1");
+                builder.AddAttribute(11, "Color", Color.Info);
+                builder.AddAttribute(12, "Title", LocalizationService.GetString<ReportingLanguageModel>(x => x.QueryEditor.LoadQuery));
+                builder.CloseComponent();
             }
             if (IsOperationAvailable<ReportingUiSettingsModel>(x => x.QueryEditor?.Operations, UiOperation.Save))
             {
-                __builder.OpenComponent<MudIconButton>(13);
-                __builder.AddAttribute(14, "Icon", SaveQueryIcon);
-                __builder.AddAttribute(15, "Variant", Variant.Outlined);
-                __builder.AddAttribute(16, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Update()));
+                builder.OpenComponent<MudIconButton>(13);
+                builder.AddAttribute(14, "Icon", SaveQueryIcon);
+                builder.AddAttribute(15, "Variant", Variant.Outlined);
+                builder.AddAttribute(16, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Update()));
                 // Disabled while unsaved, because Update has no EntryId to write to.
-                __builder.AddAttribute(17, "Disabled", !ReportTemplateSaved);
-                __builder.AddAttribute(18, "Class", "ml-1");
-                __builder.AddAttribute(19, "Title", LocalizationService.GetString<ReportingLanguageModel>(x => x.QueryEditor.SaveQuery));
-                __builder.CloseComponent();
+                builder.AddAttribute(17, "Disabled", !ReportTemplateSaved);
+                builder.AddAttribute(18, "Class", "ml-1");
+                builder.AddAttribute(19, "Title", LocalizationService.GetString<ReportingLanguageModel>(x => x.QueryEditor.SaveQuery));
+                builder.CloseComponent();
 
-                __builder.OpenComponent<MudIconButton>(20);
-                __builder.AddAttribute(21, "Icon", SaveAsQueryIcon);
-                __builder.AddAttribute(22, "Variant", Variant.Outlined);
-                __builder.AddAttribute(23, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Save()));
-                __builder.AddAttribute(24, "Class", "ml-1");
-                __builder.AddAttribute(25, "Title", LocalizationService.GetString<ReportingLanguageModel>(x => x.QueryEditor.SaveAsQuery));
-                __builder.CloseComponent();
+                builder.OpenComponent<MudIconButton>(20);
+                builder.AddAttribute(21, "Icon", SaveAsQueryIcon);
+                builder.AddAttribute(22, "Variant", Variant.Outlined);
+                builder.AddAttribute(23, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Save()));
+                builder.AddAttribute(24, "Class", "ml-1");
+                builder.AddAttribute(25, "Title", LocalizationService.GetString<ReportingLanguageModel>(x => x.QueryEditor.SaveAsQuery));
+                builder.CloseComponent();
             }
 
-            __builder.OpenComponent<MudIconButton>(26);
-            __builder.AddAttribute(27, "Icon", NewQueryIcon);
-            __builder.AddAttribute(28, "Variant", Variant.Outlined);
-            __builder.AddAttribute(29, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => New()));
-            __builder.AddAttribute(30, "Class", "ml-1");
-            __builder.AddAttribute(31, "Color", Color.Tertiary);
-            __builder.AddAttribute(32, "Title", LocalizationService.GetString<ReportingLanguageModel>(x => x.QueryEditor.NewQuery));
-            __builder.CloseComponent();
+            builder.OpenComponent<MudIconButton>(26);
+            builder.AddAttribute(27, "Icon", NewQueryIcon);
+            builder.AddAttribute(28, "Variant", Variant.Outlined);
+            builder.AddAttribute(29, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => New()));
+            builder.AddAttribute(30, "Class", "ml-1");
+            builder.AddAttribute(31, "Color", Color.Tertiary);
+            builder.AddAttribute(32, "Title", LocalizationService.GetString<ReportingLanguageModel>(x => x.QueryEditor.NewQuery));
+            builder.CloseComponent();
 
             if (IsOperationAvailable<ReportingUiSettingsModel>(x => x.QueryEditor?.Operations, UiOperation.Delete))
             {
-                __builder.OpenComponent<MudIconButton>(33);
-                __builder.AddAttribute(34, "Icon", DeleteQueryIcon);
-                __builder.AddAttribute(35, "Variant", Variant.Outlined);
-                __builder.AddAttribute(36, "Color", Color.Error);
+                builder.OpenComponent<MudIconButton>(33);
+                builder.AddAttribute(34, "Icon", DeleteQueryIcon);
+                builder.AddAttribute(35, "Variant", Variant.Outlined);
+                builder.AddAttribute(36, "Color", Color.Error);
                 // Disabled while unsaved, because there is no stored template to delete.
-                __builder.AddAttribute(37, "Disabled", !ReportTemplateSaved);
-                __builder.AddAttribute(38, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Delete()));
-                __builder.AddAttribute(39, "Class", "ml-1");
-                __builder.AddAttribute(40, "Title", LocalizationService.GetString<ReportingLanguageModel>(x => x.QueryEditor.DeleteQuery));
-                __builder.CloseComponent();
+                builder.AddAttribute(37, "Disabled", !ReportTemplateSaved);
+                builder.AddAttribute(38, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Delete()));
+                builder.AddAttribute(39, "Class", "ml-1");
+                builder.AddAttribute(40, "Title", LocalizationService.GetString<ReportingLanguageModel>(x => x.QueryEditor.DeleteQuery));
+                builder.CloseComponent();
             }
         }
 
-        protected RenderFragment HeaderFragment => __builder =>
+        protected RenderFragment HeaderFragment => builder =>
         {
             // Without a header text the whole header bar is skipped, including the template name
             // and the unsaved marker.
             if (!string.IsNullOrEmpty(Header))
             {
-                __builder.OpenComponent<MudPaper>(0);
-                __builder.AddAttribute(1, "Class", "mud-theme-primary py-2 px-5");
-                __builder.AddAttribute(2, "ChildContent", (RenderFragment)(__builder2 =>
+                builder.OpenComponent<MudPaper>(0);
+                builder.AddAttribute(1, "Class", "mud-theme-primary py-2 px-5");
+                builder.AddAttribute(2, "ChildContent", (RenderFragment)(paperBuilder =>
                 {
-                    __builder2.OpenComponent<MudText>(3);
-                    __builder2.AddAttribute(4, "Typo", Typo.h5);
-                    __builder2.AddAttribute(5, "ChildContent", (RenderFragment)(__builder3 => __builder3.AddContent(6, Header)));
-                    __builder2.CloseComponent();
+                    paperBuilder.OpenComponent<MudText>(3);
+                    paperBuilder.AddAttribute(4, "Typo", Typo.h5);
+                    paperBuilder.AddAttribute(5, "ChildContent", (RenderFragment)(textBuilder => textBuilder.AddContent(6, Header)));
+                    paperBuilder.CloseComponent();
                     if (ReportTemplate.Name != null)
                     {
-                        __builder2.OpenComponent<MudText>(7);
-                        __builder2.AddAttribute(8, "Typo", Typo.h5);
-                        __builder2.AddAttribute(9, "ChildContent", (RenderFragment)(__builder3 =>
+                        paperBuilder.OpenComponent<MudText>(7);
+                        paperBuilder.AddAttribute(8, "Typo", Typo.h5);
+                        paperBuilder.AddAttribute(9, "ChildContent", (RenderFragment)(textBuilder =>
                         {
-                            __builder3.AddContent(10, "(");
-                            __builder3.AddContent(11, LocalizationService.GetString(ReportTemplate.Name));
-                            __builder3.AddContent(12, ")");
+                            textBuilder.AddContent(10, "(");
+                            textBuilder.AddContent(11, LocalizationService.GetString(ReportTemplate.Name));
+                            textBuilder.AddContent(12, ")");
                         }));
-                        __builder2.CloseComponent();
+                        paperBuilder.CloseComponent();
                     }
                     // The asterisk marks a template that has not been stored yet.
                     if (ReportTemplate.EntryId == 0)
                     {
-                        __builder2.OpenComponent<MudText>(13);
-                        __builder2.AddAttribute(14, "Typo", Typo.h5);
-                        __builder2.AddAttribute(15, "ChildContent", (RenderFragment)(__builder3 => __builder3.AddContent(16, "*")));
-                        __builder2.CloseComponent();
+                        paperBuilder.OpenComponent<MudText>(13);
+                        paperBuilder.AddAttribute(14, "Typo", Typo.h5);
+                        paperBuilder.AddAttribute(15, "ChildContent", (RenderFragment)(textBuilder => textBuilder.AddContent(16, "*")));
+                        paperBuilder.CloseComponent();
                     }
                 }));
-                __builder.CloseComponent();
+                builder.CloseComponent();
             }
         };
 
-        protected RenderFragment DatasetHeaderFragment => __builder =>
+        protected RenderFragment DatasetHeaderFragment => builder =>
         {
-            __builder.OpenComponent<MudPaper>(0);
-            __builder.AddAttribute(1, "Class", "mud-theme-primary py-2 px-5");
-            __builder.AddAttribute(2, "ChildContent", (RenderFragment)(__builder2 =>
+            builder.OpenComponent<MudPaper>(0);
+            builder.AddAttribute(1, "Class", "mud-theme-primary py-2 px-5");
+            builder.AddAttribute(2, "ChildContent", (RenderFragment)(paperBuilder =>
             {
-                __builder2.OpenComponent<MudText>(3);
-                __builder2.AddAttribute(4, "Typo", Typo.h5);
-                __builder2.AddAttribute(5, "ChildContent", (RenderFragment)(__builder3 => __builder3.AddContent(6, LocalizationService.GetString<ReportingLanguageModel>(x => x.QueryEditor.DatasetResult))));
-                __builder2.CloseComponent();
-                __builder2.OpenComponent<MudText>(7);
-                __builder2.AddAttribute(8, "Typo", Typo.body2);
+                paperBuilder.OpenComponent<MudText>(3);
+                paperBuilder.AddAttribute(4, "Typo", Typo.h5);
+                paperBuilder.AddAttribute(5, "ChildContent", (RenderFragment)(textBuilder => textBuilder.AddContent(6, LocalizationService.GetString<ReportingLanguageModel>(x => x.QueryEditor.DatasetResult))));
+                paperBuilder.CloseComponent();
+                paperBuilder.OpenComponent<MudText>(7);
+                paperBuilder.AddAttribute(8, "Typo", Typo.body2);
                 // Shows the last value stored in DatasetCount, which is 0 until a count has been
                 // run.
-                __builder2.AddAttribute(9, "ChildContent", (RenderFragment)(__builder3 => __builder3.AddContent(10, LocalizationService.GetString<ReportingLanguageModel>(x => x.QueryEditor.DatasetRecordCount) + ":" + DatasetCount.ToString())));
-                __builder2.CloseComponent();
+                paperBuilder.AddAttribute(9, "ChildContent", (RenderFragment)(textBuilder => textBuilder.AddContent(10, LocalizationService.GetString<ReportingLanguageModel>(x => x.QueryEditor.DatasetRecordCount) + ":" + DatasetCount.ToString())));
+                paperBuilder.CloseComponent();
             }));
-            __builder.CloseComponent();
+            builder.CloseComponent();
         };
 
         [Parameter]
@@ -711,40 +711,40 @@ namespace Velranex.Reporting.Views.Components.Editors
         /// appear once per connection. The required columns are shown comma separated after its
         /// display name.
         /// </summary>
-        protected RenderFragment RequredTargetMissingMessageRenderer => __builder =>
+        protected RenderFragment RequredTargetMissingMessageRenderer => builder =>
         {
-            __builder.OpenComponent<MudPaper>(0);
-            __builder.AddAttribute(1, "Class", "pa-2");
-            __builder.AddAttribute(2, "Elevation", 0);
-            __builder.AddAttribute(3, "ChildContent", (RenderFragment)(__builder2 =>
+            builder.OpenComponent<MudPaper>(0);
+            builder.AddAttribute(1, "Class", "pa-2");
+            builder.AddAttribute(2, "Elevation", 0);
+            builder.AddAttribute(3, "ChildContent", (RenderFragment)(paperBuilder =>
             {
-                __builder2.OpenComponent<MudText>(4);
-                __builder2.AddAttribute(5, "Typo", Typo.body2);
-                __builder2.AddAttribute(6, "ChildContent", (RenderFragment)(__builder3 => __builder3.AddContent(7, LocalizationService.GetString<ReportingLanguageModel>(lm => lm.QueryEditor.QueryRequiredOutputTypeAndColumns))));
-                __builder2.CloseComponent();
+                paperBuilder.OpenComponent<MudText>(4);
+                paperBuilder.AddAttribute(5, "Typo", Typo.body2);
+                paperBuilder.AddAttribute(6, "ChildContent", (RenderFragment)(textBuilder => textBuilder.AddContent(7, LocalizationService.GetString<ReportingLanguageModel>(lm => lm.QueryEditor.QueryRequiredOutputTypeAndColumns))));
+                paperBuilder.CloseComponent();
                 foreach (RequiredOutputTypeAndColumns requiredOutputTypeAndColumn in RequiredOutputTypeAndColumns)
                 {
                     foreach (QueryTargetConnection conn in TargetConnections.Where(c => c.LeftSideTypeName == requiredOutputTypeAndColumn.RequiredTypeName || c.RightSideTypeName == requiredOutputTypeAndColumn.RequiredTypeName))
                     {
-                        __builder2.OpenComponent<MudText>(8);
-                        __builder2.AddAttribute(9, "Typo", Typo.body2);
-                        __builder2.AddAttribute(10, "ChildContent", (RenderFragment)(__builder3 =>
+                        paperBuilder.OpenComponent<MudText>(8);
+                        paperBuilder.AddAttribute(9, "Typo", Typo.body2);
+                        paperBuilder.AddAttribute(10, "ChildContent", (RenderFragment)(textBuilder =>
                         {
                             // Shows the display name from whichever side of the connection matches
                             // the required type; the left side wins when both sides match.
-                            __builder3.AddContent(11, conn.LeftSideTypeName == requiredOutputTypeAndColumn.RequiredTypeName ? LocalizationService.GetString(conn.LeftSideDisplayName) : LocalizationService.GetString(conn.RightSideDisplayName));
-                            __builder3.AddContent(12, " ");
-                            __builder3.OpenElement(13, "b");
-                            __builder3.AddContent(14, "(");
-                            __builder3.AddContent(15, string.Join(",", requiredOutputTypeAndColumn.RequiredColumnNames));
-                            __builder3.AddContent(16, ")");
-                            __builder3.CloseElement();
+                            textBuilder.AddContent(11, conn.LeftSideTypeName == requiredOutputTypeAndColumn.RequiredTypeName ? LocalizationService.GetString(conn.LeftSideDisplayName) : LocalizationService.GetString(conn.RightSideDisplayName));
+                            textBuilder.AddContent(12, " ");
+                            textBuilder.OpenElement(13, "b");
+                            textBuilder.AddContent(14, "(");
+                            textBuilder.AddContent(15, string.Join(",", requiredOutputTypeAndColumn.RequiredColumnNames));
+                            textBuilder.AddContent(16, ")");
+                            textBuilder.CloseElement();
                         }));
-                        __builder2.CloseComponent();
+                        paperBuilder.CloseComponent();
                     }
                 }
             }));
-            __builder.CloseComponent();
+            builder.CloseComponent();
         };
 
         #endregion Methods

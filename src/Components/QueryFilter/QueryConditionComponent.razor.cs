@@ -1,3 +1,5 @@
+using Velranex.Core.Models.Language;
+using Velranex.Reporting.Models.Language;
 using Velranex.Reporting.Models.Query.QueryCondition;
 using Velranex.Reporting.Shared;
 using Microsoft.AspNetCore.Components;
@@ -56,49 +58,49 @@ public class QueryConditionComponent : QueryFilterComponentbase
 		savedConditionDto.Parameters = queryCondition.Parameters.Select(p => p.Value ?? QueryFilterHelper.GetInitialValue(p)).ToList();
 	}
 
-	protected override void BuildRenderTree(RenderTreeBuilder __builder)
+	protected override void BuildRenderTree(RenderTreeBuilder builder)
 	{
 		// Nothing renders until OnParametersSet has found a matching condition.
 		if (queryCondition is not null)
 		{
-			__builder.OpenComponent<MudTreeViewItem<string>>(0);
-			__builder.AddAttribute(1, "Expanded", (object) true);
-			__builder.AddAttribute(2, "Style", "overflow-y: hidden; overflow-x: hidden");
-			__builder.AddAttribute(3, "BodyContent", (RenderFragment<MudTreeViewItem<string>>) ((MudTreeViewItem<string> context) => delegate (RenderTreeBuilder __builder2)
+			builder.OpenComponent<MudTreeViewItem<string>>(0);
+			builder.AddAttribute(1, "Expanded", true);
+			builder.AddAttribute(2, "Style", "overflow-y: hidden; overflow-x: hidden");
+			builder.AddAttribute(3, "BodyContent", (RenderFragment<MudTreeViewItem<string>>) ((MudTreeViewItem<string> context) => delegate (RenderTreeBuilder bodyBuilder)
 			{
-				__builder2.OpenComponent<MudStack>(4);
-				__builder2.AddAttribute(5, "Row", (object) true);
-				__builder2.AddAttribute(6, "Spacing", (object) 2);
-				__builder2.AddAttribute(7, "ChildContent", (RenderFragment) delegate (RenderTreeBuilder __builder3)
+				bodyBuilder.OpenComponent<MudStack>(4);
+				bodyBuilder.AddAttribute(5, "Row", true);
+				bodyBuilder.AddAttribute(6, "Spacing", 2);
+				bodyBuilder.AddAttribute(7, "ChildContent", (RenderFragment) delegate (RenderTreeBuilder stackBuilder)
 				{
-					__builder3.OpenComponent<MudIconButton>(8);
-					__builder3.AddAttribute(9, "Color", (object) Color.Error);
-					__builder3.AddAttribute(10, "Size", (object) Size.Small);
-					__builder3.AddAttribute(11, "DropShadow", (object) false);
-					__builder3.AddAttribute(12, "Icon", (object) "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M6 19c0 1.1.9 2 2 2h8c1.1 0 2-.9 2-2V7H6v12zM19 4h-3.5l-1-1h-5l-1 1H5v2h14V4z\"/>");
-					__builder3.AddAttribute(13, "Variant", (object) Variant.Filled);
-					__builder3.AddAttribute(14, "Title", LocalizationService.GetString<global::Velranex.Core.Models.Language.CoreLanguageModel>((System.Linq.Expressions.Expression<System.Func<global::Velranex.Core.Models.Language.CoreLanguageModel, string>>) ((global::Velranex.Core.Models.Language.CoreLanguageModel x) => x.General.Delete), Array.Empty<object>()));
+					stackBuilder.OpenComponent<MudIconButton>(8);
+					stackBuilder.AddAttribute(9, "Color", Color.Error);
+					stackBuilder.AddAttribute(10, "Size", Size.Small);
+					stackBuilder.AddAttribute(11, "DropShadow", false);
+					stackBuilder.AddAttribute(12, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M6 19c0 1.1.9 2 2 2h8c1.1 0 2-.9 2-2V7H6v12zM19 4h-3.5l-1-1h-5l-1 1H5v2h14V4z\"/>");
+					stackBuilder.AddAttribute(13, "Variant", Variant.Filled);
+					stackBuilder.AddAttribute(14, "Title", LocalizationService.GetString<CoreLanguageModel>(x => x.General.Delete));
 					// Deleting is left to the parent through RemoveClick; this component does not
 					// change any data itself.
-					__builder3.AddAttribute(15, "OnClick", (object) EventCallback.Factory.Create<MouseEventArgs>((object) this, (Func<Task>) (() => RemoveClick.InvokeAsync())));
-					__builder3.CloseComponent();
-					__builder3.AddMarkupContent(16, "\r\n                ");
-					__builder3.OpenComponent<MudText>(17);
-					__builder3.AddAttribute(18, "Class", "mr-2");
-					__builder3.AddAttribute(19, "Typo", (object) Typo.body1);
-					__builder3.AddAttribute(20, "ChildContent", (RenderFragment) delegate (RenderTreeBuilder __builder4)
+					stackBuilder.AddAttribute(15, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveClick.InvokeAsync()));
+					stackBuilder.CloseComponent();
+					stackBuilder.AddMarkupContent(16, "\r\n                ");
+					stackBuilder.OpenComponent<MudText>(17);
+					stackBuilder.AddAttribute(18, "Class", "mr-2");
+					stackBuilder.AddAttribute(19, "Typo", Typo.body1);
+					stackBuilder.AddAttribute(20, "ChildContent", (RenderFragment) delegate (RenderTreeBuilder textBuilder)
 					{
-						__builder4.AddContent(21, LocalizationService.GetString(queryCondition.Name));
+						textBuilder.AddContent(21, LocalizationService.GetString(queryCondition.Name));
 					});
-					__builder3.CloseComponent();
+					stackBuilder.CloseComponent();
 				});
-				__builder2.CloseComponent();
+				bodyBuilder.CloseComponent();
 			}));
-			__builder.AddAttribute(22, "ChildContent", (RenderFragment) delegate (RenderTreeBuilder __builder2)
+			builder.AddAttribute(22, "ChildContent", (RenderFragment) delegate (RenderTreeBuilder childBuilder)
 			{
-				__builder2.OpenElement(23, "div");
-				__builder2.AddAttribute(24, "style", "overflow-y: hidden; overflow-x: hidden;");
-				__builder2.AddAttribute(25, "class", "mt-5");
+				childBuilder.OpenElement(23, "div");
+				childBuilder.AddAttribute(24, "style", "overflow-y: hidden; overflow-x: hidden;");
+				childBuilder.AddAttribute(25, "class", "mt-5");
 				if (queryCondition.Parameters.Count > 0)
 				{
 					for (int i = 0; i < queryCondition.Parameters.Count; i++)
@@ -107,59 +109,59 @@ public class QueryConditionComponent : QueryFilterComponentbase
 						int index = i;
 						// Remote list parameters are checked first, then local list parameters.
 						// Any other kind falls back to the generic parameter input.
-						if (queryCondition.Parameters[index] is RemoteListConditionParameter parameter)
+						if (queryCondition.Parameters[index] is RemoteListConditionParameter remoteParameter)
 						{
-							__builder2.OpenComponent<QueryConditionRemoteSelectComponent>(26);
-							__builder2.AddAttribute(27, "ParameterIndex", (object)index);
-							__builder2.AddAttribute(28, "ConditionParameter", (object)parameter);
-							__builder2.AddAttribute(29, "ConditionParameterUpdated", EventCallback.Factory.Create<(int ParameterIndex, object NewValue)>(this, ConditionParameterUpdated));
-							__builder2.CloseComponent();
+							childBuilder.OpenComponent<QueryConditionRemoteSelectComponent>(26);
+							childBuilder.AddAttribute(27, "ParameterIndex", index);
+							childBuilder.AddAttribute(28, "ConditionParameter", remoteParameter);
+							childBuilder.AddAttribute(29, "ConditionParameterUpdated", EventCallback.Factory.Create<(int ParameterIndex, object NewValue)>(this, ConditionParameterUpdated));
+							childBuilder.CloseComponent();
 						}
-						else if (queryCondition.Parameters[index] is LocalListConditionParameter parameter2)
+						else if (queryCondition.Parameters[index] is LocalListConditionParameter localParameter)
 						{
-							__builder2.OpenComponent<QueryConditionLocalSelectComponent>(30);
-							__builder2.AddAttribute(31, "ParameterIndex", (object)index);
-							__builder2.AddAttribute(32, "ConditionParameter", (object)parameter2);
-							__builder2.AddAttribute(33, "ConditionParameterUpdated", EventCallback.Factory.Create<(int ParameterIndex, object NewValue)>(this, ConditionParameterUpdated));
-							__builder2.CloseComponent();
+							childBuilder.OpenComponent<QueryConditionLocalSelectComponent>(30);
+							childBuilder.AddAttribute(31, "ParameterIndex", index);
+							childBuilder.AddAttribute(32, "ConditionParameter", localParameter);
+							childBuilder.AddAttribute(33, "ConditionParameterUpdated", EventCallback.Factory.Create<(int ParameterIndex, object NewValue)>(this, ConditionParameterUpdated));
+							childBuilder.CloseComponent();
 						}
 						else
 						{
-							__builder2.OpenComponent<QueryConditionParameterComponent>(34);
-							__builder2.AddAttribute(35, "ParameterIndex", (object)index);
-							__builder2.AddAttribute(36, "ConditionParameter", (object)queryCondition.Parameters[index]);
-							__builder2.AddAttribute(37, "ConditionParameterUpdated", EventCallback.Factory.Create<(int ParameterIndex, object NewValue)>(this, ConditionParameterUpdated));
-							__builder2.CloseComponent();
+							childBuilder.OpenComponent<QueryConditionParameterComponent>(34);
+							childBuilder.AddAttribute(35, "ParameterIndex", index);
+							childBuilder.AddAttribute(36, "ConditionParameter", queryCondition.Parameters[index]);
+							childBuilder.AddAttribute(37, "ConditionParameterUpdated", EventCallback.Factory.Create<(int ParameterIndex, object NewValue)>(this, ConditionParameterUpdated));
+							childBuilder.CloseComponent();
 						}
 					}
 				}
 				else
 				{
 					// Shown in place of inputs when the condition defines no parameters.
-					__builder2.OpenComponent<MudStack>(38);
-					__builder2.AddAttribute(39, "Row", (object)true);
-					__builder2.AddAttribute(40, "Spacing", (object)1);
-					__builder2.AddAttribute(41, "ChildContent", (RenderFragment)delegate(RenderTreeBuilder __builder3)
+					childBuilder.OpenComponent<MudStack>(38);
+					childBuilder.AddAttribute(39, "Row", true);
+					childBuilder.AddAttribute(40, "Spacing", 1);
+					childBuilder.AddAttribute(41, "ChildContent", (RenderFragment)delegate(RenderTreeBuilder stackBuilder)
 					{
-						__builder3.OpenComponent<MudIcon>(42);
-						__builder3.AddAttribute(43, "Icon", (object)"<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M19.35 10.04C18.67 6.59 15.64 4 12 4c-1.48 0-2.85.43-4.01 1.17l1.46 1.46C10.21 6.23 11.08 6 12 6c3.04 0 5.5 2.46 5.5 5.5v.5H19c1.66 0 3 1.34 3 3 0 1.13-.64 2.11-1.56 2.62l1.45 1.45C23.16 18.16 24 16.68 24 15c0-2.64-2.05-4.78-4.65-4.96zM3 5.27l2.75 2.74C2.56 8.15 0 10.77 0 14c0 3.31 2.69 6 6 6h11.73l2 2L21 20.73 4.27 4 3 5.27zM7.73 10l8 8H6c-2.21 0-4-1.79-4-4s1.79-4 4-4h1.73z\"/>");
-						__builder3.AddAttribute(44, "Color", (object)Color.Warning);
-						__builder3.AddAttribute(45, "Size", (object)Size.Small);
-						__builder3.CloseComponent();
-						__builder3.AddMarkupContent(46, "\r\n                        ");
-						__builder3.OpenComponent<MudText>(47);
-						__builder3.AddAttribute(48, "Typo", (object)Typo.body1);
-						__builder3.AddAttribute(49, "ChildContent", (RenderFragment)delegate(RenderTreeBuilder __builder4)
+						stackBuilder.OpenComponent<MudIcon>(42);
+						stackBuilder.AddAttribute(43, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M19.35 10.04C18.67 6.59 15.64 4 12 4c-1.48 0-2.85.43-4.01 1.17l1.46 1.46C10.21 6.23 11.08 6 12 6c3.04 0 5.5 2.46 5.5 5.5v.5H19c1.66 0 3 1.34 3 3 0 1.13-.64 2.11-1.56 2.62l1.45 1.45C23.16 18.16 24 16.68 24 15c0-2.64-2.05-4.78-4.65-4.96zM3 5.27l2.75 2.74C2.56 8.15 0 10.77 0 14c0 3.31 2.69 6 6 6h11.73l2 2L21 20.73 4.27 4 3 5.27zM7.73 10l8 8H6c-2.21 0-4-1.79-4-4s1.79-4 4-4h1.73z\"/>");
+						stackBuilder.AddAttribute(44, "Color", Color.Warning);
+						stackBuilder.AddAttribute(45, "Size", Size.Small);
+						stackBuilder.CloseComponent();
+						stackBuilder.AddMarkupContent(46, "\r\n                        ");
+						stackBuilder.OpenComponent<MudText>(47);
+						stackBuilder.AddAttribute(48, "Typo", Typo.body1);
+						stackBuilder.AddAttribute(49, "ChildContent", (RenderFragment)delegate(RenderTreeBuilder textBuilder)
 						{
-							__builder4.AddContent(50, LocalizationService.GetString<global::Velranex.Reporting.Models.Language.ReportingLanguageModel>((System.Linq.Expressions.Expression<System.Func<global::Velranex.Reporting.Models.Language.ReportingLanguageModel, string>>)((global::Velranex.Reporting.Models.Language.ReportingLanguageModel x) => x.QueryEditor.NoParametersForCondition), Array.Empty<object>()));
+							textBuilder.AddContent(50, LocalizationService.GetString<ReportingLanguageModel>(x => x.QueryEditor.NoParametersForCondition));
 						});
-						__builder3.CloseComponent();
+						stackBuilder.CloseComponent();
 					});
-					__builder2.CloseComponent();
+					childBuilder.CloseComponent();
 				}
-				__builder2.CloseElement();
+				childBuilder.CloseElement();
 			});
-			__builder.CloseComponent();
+			builder.CloseComponent();
 		}
 	}
 

@@ -91,115 +91,115 @@ namespace Velranex.Reporting.Views.Components.QueryFilter
             await FilterUpdated.InvokeAsync();
         }
 
-        protected override void BuildRenderTree(RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             // Nothing renders when QueryFilter did not resolve to an OperationDto.
             if (operationDto != null)
             {
-                __builder.OpenComponent<MudTreeViewItem<string>>(0);
-                __builder.AddAttribute(1, "Expanded", true);
-                __builder.AddAttribute(2, "Style", "overflow-y: hidden; overflow-x: hidden");
-                __builder.AddAttribute(3, "BodyContent", new RenderFragment<MudTreeViewItem<string>>(context => (RenderTreeBuilder __builder2) => {
-                    __builder2.OpenComponent<MudStack>(4);
-                    __builder2.AddAttribute(5, "Row", true);
-                    __builder2.AddAttribute(6, "Spacing", 2);
-                    __builder2.AddAttribute(7, "ChildContent", (RenderFragment)((RenderTreeBuilder __builder3) => {
+                builder.OpenComponent<MudTreeViewItem<string>>(0);
+                builder.AddAttribute(1, "Expanded", true);
+                builder.AddAttribute(2, "Style", "overflow-y: hidden; overflow-x: hidden");
+                builder.AddAttribute(3, "BodyContent", new RenderFragment<MudTreeViewItem<string>>(context => (RenderTreeBuilder bodyBuilder) => {
+                    bodyBuilder.OpenComponent<MudStack>(4);
+                    bodyBuilder.AddAttribute(5, "Row", true);
+                    bodyBuilder.AddAttribute(6, "Spacing", 2);
+                    bodyBuilder.AddAttribute(7, "ChildContent", (RenderFragment)((RenderTreeBuilder stackBuilder) => {
                         // The delete button for the whole group appears only when every element is
                         // a NoFilterDto, so a group holding real conditions cannot be dropped by
                         // one click. An empty Elements list also counts as deletable, since All
                         // returns true on no items.
                         if (CanBeDeleted()) {
-                            __builder3.OpenComponent<MudIconButton>(8);
-                            __builder3.AddAttribute(9, "Color", Color.Error);
-                            __builder3.AddAttribute(10, "Size", Size.Small);
-                            __builder3.AddAttribute(11, "DropShadow", false);
-                            __builder3.AddAttribute(12, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M6 19c0 1.1.9 2 2 2h8c1.1 0 2-.9 2-2V7H6v12zM19 4h-3.5l-1-1h-5l-1 1H5v2h14V4z\"/>");
-                            __builder3.AddAttribute(13, "Variant", Variant.Filled);
+                            stackBuilder.OpenComponent<MudIconButton>(8);
+                            stackBuilder.AddAttribute(9, "Color", Color.Error);
+                            stackBuilder.AddAttribute(10, "Size", Size.Small);
+                            stackBuilder.AddAttribute(11, "DropShadow", false);
+                            stackBuilder.AddAttribute(12, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M6 19c0 1.1.9 2 2 2h8c1.1 0 2-.9 2-2V7H6v12zM19 4h-3.5l-1-1h-5l-1 1H5v2h14V4z\"/>");
+                            stackBuilder.AddAttribute(13, "Variant", Variant.Filled);
                             // The group's own delete is raised to the parent through RemoveClick;
                             // this component never removes itself from the tree.
-                            __builder3.AddAttribute(14, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveClick.InvokeAsync()));
-                            __builder3.AddAttribute(15, "Title", LocalizationService.GetString<CoreLanguageModel>(x => x.General.Delete));
-                            __builder3.CloseComponent();
+                            stackBuilder.AddAttribute(14, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveClick.InvokeAsync()));
+                            stackBuilder.AddAttribute(15, "Title", LocalizationService.GetString<CoreLanguageModel>(x => x.General.Delete));
+                            stackBuilder.CloseComponent();
                         }
 
-                        __builder3.OpenComponent<MudIconButton>(16);
-                        __builder3.AddAttribute(17, "Color", Color.Tertiary);
-                        __builder3.AddAttribute(18, "Size", Size.Small);
-                        __builder3.AddAttribute(19, "DropShadow", false);
-                        __builder3.AddAttribute(20, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M19 13h-6v6h-2v-6H5v-2h6V5h2v6h6v2z\"/>");
-                        __builder3.AddAttribute(21, "Variant", Variant.Filled);
-                        __builder3.AddAttribute(22, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => AddElement()));
-                        __builder3.AddAttribute(23, "Title", LocalizationService.GetString<CoreLanguageModel>(x => x.General.Add));
-                        __builder3.CloseComponent();
-                        __builder3.AddMarkupContent(24, "\r\n                ");
-                        __builder3.OpenComponent<MudText>(25);
-                        __builder3.AddAttribute(26, "Class", "mr-2");
-                        __builder3.AddAttribute(27, "Typo", Typo.body1);
-                        __builder3.AddAttribute(28, "ChildContent", (RenderFragment)((RenderTreeBuilder __builder4) => {
+                        stackBuilder.OpenComponent<MudIconButton>(16);
+                        stackBuilder.AddAttribute(17, "Color", Color.Tertiary);
+                        stackBuilder.AddAttribute(18, "Size", Size.Small);
+                        stackBuilder.AddAttribute(19, "DropShadow", false);
+                        stackBuilder.AddAttribute(20, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M19 13h-6v6h-2v-6H5v-2h6V5h2v6h6v2z\"/>");
+                        stackBuilder.AddAttribute(21, "Variant", Variant.Filled);
+                        stackBuilder.AddAttribute(22, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => AddElement()));
+                        stackBuilder.AddAttribute(23, "Title", LocalizationService.GetString<CoreLanguageModel>(x => x.General.Add));
+                        stackBuilder.CloseComponent();
+                        stackBuilder.AddMarkupContent(24, "\r\n                ");
+                        stackBuilder.OpenComponent<MudText>(25);
+                        stackBuilder.AddAttribute(26, "Class", "mr-2");
+                        stackBuilder.AddAttribute(27, "Typo", Typo.body1);
+                        stackBuilder.AddAttribute(28, "ChildContent", (RenderFragment)((RenderTreeBuilder textBuilder) => {
                             // Any operation type other than And is labelled with the OR text.
-                            __builder4.AddContent(29, operationDto.OperationType == OperationType.And
+                            textBuilder.AddContent(29, operationDto.OperationType == OperationType.And
                                 ? LocalizationService.GetString<ReportingLanguageModel>(x => x.QueryEditor.AndOperator)
                                 : LocalizationService.GetString<ReportingLanguageModel>(x => x.QueryEditor.OrOperator));
                         }));
-                        __builder3.CloseComponent();
+                        stackBuilder.CloseComponent();
                     }));
-                    __builder2.CloseComponent();
+                    bodyBuilder.CloseComponent();
                 }));
-                __builder.AddAttribute(30, "ChildContent", (RenderFragment)((RenderTreeBuilder __builder2) => {
-                    __builder2.OpenElement(31, "div");
-                    __builder2.AddAttribute(32, "style", "overflow-y: hidden; overflow-x: hidden;");
-                    __builder2.AddAttribute(33, "class", "mt-5");
+                builder.AddAttribute(30, "ChildContent", (RenderFragment)((RenderTreeBuilder childBuilder) => {
+                    childBuilder.OpenElement(31, "div");
+                    childBuilder.AddAttribute(32, "style", "overflow-y: hidden; overflow-x: hidden;");
+                    childBuilder.AddAttribute(33, "class", "mt-5");
                     for (int c = 0; c < operationDto.Elements.Count; c++) {
                         // Copy of the loop counter so each click handler and child lambda keeps
                         // its own index; capturing c directly would leave every closure reading
                         // the final value (Elements.Count) and index past the end.
                         int elementIndexCopy = c;
-                        __builder2.OpenComponent<MudTreeViewItem<string>>(34);
-                        __builder2.AddAttribute(35, "BodyContent", new RenderFragment<MudTreeViewItem<string>>(context => (RenderTreeBuilder __builder3) => {
-                            __builder3.OpenComponent<MudStack>(36);
-                            __builder3.AddAttribute(37, "Row", true);
-                            __builder3.AddAttribute(38, "Spacing", 2);
-                            __builder3.AddAttribute(39, "ChildContent", (RenderFragment)((RenderTreeBuilder __builder4) => {
+                        childBuilder.OpenComponent<MudTreeViewItem<string>>(34);
+                        childBuilder.AddAttribute(35, "BodyContent", new RenderFragment<MudTreeViewItem<string>>(context => (RenderTreeBuilder bodyBuilder) => {
+                            bodyBuilder.OpenComponent<MudStack>(36);
+                            bodyBuilder.AddAttribute(37, "Row", true);
+                            bodyBuilder.AddAttribute(38, "Spacing", 2);
+                            bodyBuilder.AddAttribute(39, "ChildContent", (RenderFragment)((RenderTreeBuilder stackBuilder) => {
                                 // Single elements can be removed only while more than two exist,
                                 // so the group never drops below two operands through this button;
                                 // with exactly two, the only option is resetting each one.
                                 if (operationDto.Elements.Count > 2) {
-                                    __builder4.OpenComponent<MudIconButton>(40);
-                                    __builder4.AddAttribute(41, "Size", Size.Small);
-                                    __builder4.AddAttribute(42, "Color", Color.Error);
-                                    __builder4.AddAttribute(43, "DropShadow", false);
-                                    __builder4.AddAttribute(44, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M6 19c0 1.1.9 2 2 2h8c1.1 0 2-.9 2-2V7H6v12zM19 4h-3.5l-1-1h-5l-1 1H5v2h14V4z\"/>");
-                                    __builder4.AddAttribute(45, "Variant", Variant.Filled);
-                                    __builder4.AddAttribute(46, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveElement(elementIndexCopy)));
-                                    __builder4.AddAttribute(47, "Title", LocalizationService.GetString<CoreLanguageModel>(x => x.General.Delete));
-                                    __builder4.CloseComponent();
+                                    stackBuilder.OpenComponent<MudIconButton>(40);
+                                    stackBuilder.AddAttribute(41, "Size", Size.Small);
+                                    stackBuilder.AddAttribute(42, "Color", Color.Error);
+                                    stackBuilder.AddAttribute(43, "DropShadow", false);
+                                    stackBuilder.AddAttribute(44, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M6 19c0 1.1.9 2 2 2h8c1.1 0 2-.9 2-2V7H6v12zM19 4h-3.5l-1-1h-5l-1 1H5v2h14V4z\"/>");
+                                    stackBuilder.AddAttribute(45, "Variant", Variant.Filled);
+                                    stackBuilder.AddAttribute(46, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveElement(elementIndexCopy)));
+                                    stackBuilder.AddAttribute(47, "Title", LocalizationService.GetString<CoreLanguageModel>(x => x.General.Delete));
+                                    stackBuilder.CloseComponent();
                                 }
 
-                                __builder4.OpenComponent<MudText>(48);
-                                __builder4.AddAttribute(49, "Class", "mr-2");
-                                __builder4.AddAttribute(50, "Typo", Typo.body1);
-                                __builder4.AddAttribute(51, "ChildContent", (RenderFragment)((RenderTreeBuilder __builder5) => {
+                                stackBuilder.OpenComponent<MudText>(48);
+                                stackBuilder.AddAttribute(49, "Class", "mr-2");
+                                stackBuilder.AddAttribute(50, "Typo", Typo.body1);
+                                stackBuilder.AddAttribute(51, "ChildContent", (RenderFragment)((RenderTreeBuilder textBuilder) => {
                                     // Shows a one-based position, e.g. index 0 is labelled 1.
-                                    __builder5.AddContent(52, $"{elementIndexCopy + 1}");
+                                    textBuilder.AddContent(52, $"{elementIndexCopy + 1}");
                                 }));
-                                __builder4.CloseComponent();
+                                stackBuilder.CloseComponent();
                             }));
-                            __builder3.CloseComponent();
+                            bodyBuilder.CloseComponent();
                         }));
-                        __builder2.AddAttribute(53, "ChildContent", (RenderFragment)((RenderTreeBuilder __builder3) => {
-                            __builder3.OpenComponent<DynamicComponent>(54);
-                            __builder3.AddAttribute(55, "Parameters", CreateQueryFilterComponentParameters(elementIndexCopy, operationDto.Elements[elementIndexCopy]));
+                        childBuilder.AddAttribute(53, "ChildContent", (RenderFragment)((RenderTreeBuilder contentBuilder) => {
+                            contentBuilder.OpenComponent<DynamicComponent>(54);
+                            contentBuilder.AddAttribute(55, "Parameters", CreateQueryFilterComponentParameters(elementIndexCopy, operationDto.Elements[elementIndexCopy]));
                             // The child editor type is picked from the runtime type of the
                             // element, so a reset element switches to the editor for NoFilterDto
                             // on the next render.
-                            __builder3.AddAttribute(56, "Type", QueryFilterHelper.GetComponentTypeForQueryFilter(operationDto.Elements[elementIndexCopy].GetType()));
-                            __builder3.CloseComponent();
+                            contentBuilder.AddAttribute(56, "Type", QueryFilterHelper.GetComponentTypeForQueryFilter(operationDto.Elements[elementIndexCopy].GetType()));
+                            contentBuilder.CloseComponent();
                         }));
-                        __builder2.CloseComponent();
+                        childBuilder.CloseComponent();
                     }
-                    __builder2.CloseElement();
+                    childBuilder.CloseElement();
                 }));
-                __builder.CloseComponent();
+                builder.CloseComponent();
             }
         }
     }
