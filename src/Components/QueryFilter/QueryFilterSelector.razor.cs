@@ -22,9 +22,6 @@ public class QueryFilterSelector : FendaRaComponentBase
     [Inject]
     private ILocalizationService LocalizationService { get; set; }
 
-    [Inject]
-    private ILocalizationService localization { get; set; }
-
     [Parameter]
     public EventCallback<Target> QueryFilterChanged { get; set; }
 
@@ -219,7 +216,7 @@ public class QueryFilterSelector : FendaRaComponentBase
                     stackBuilder.AddAttribute(37, "Typo", Typo.body1);
                     stackBuilder.AddAttribute(38, "ChildContent", (RenderFragment)(textBuilder =>
                     {
-                        textBuilder.AddContent(39, localization.GetString<ReportingLanguageModel>(x => x.QueryEditor.NoConditionForDataSet));
+                        textBuilder.AddContent(39, LocalizationService.GetString<ReportingLanguageModel>(x => x.QueryEditor.NoConditionForDataSet));
                     }));
                     stackBuilder.CloseComponent();
                 }));
