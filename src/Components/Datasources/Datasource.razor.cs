@@ -184,10 +184,10 @@ public partial class Datasource : ClinSysComponentBase
         }
     }
 
-    private async Task TemplateChanged(DescribedEntity sTemplate)
+    private async Task TemplateChanged(DescribedEntity template)
     {
-        selectedTemplate = sTemplate;
-        Target.TemplateId = sTemplate.EntryId;
+        selectedTemplate = template;
+        Target.TemplateId = template.EntryId;
         await TargetChanged.InvokeAsync(Target);
     }
 

@@ -141,11 +141,11 @@ public class QueryFilterEditor : ClinSysComponentBase
     /// The first selector registered for a target wins; later registrations for the same target are
     /// ignored.
     /// </summary>
-    internal void RegisterQueryFilterSelector(Target target, QueryFilterSelector targetColumnSelector)
+    internal void RegisterQueryFilterSelector(Target target, QueryFilterSelector queryFilterSelector)
     {
         if (!registeredQueryFilterSelectors.ContainsKey(target))
         {
-            registeredQueryFilterSelectors.Add(target, targetColumnSelector);
+            registeredQueryFilterSelectors.Add(target, queryFilterSelector);
         }
     }
 
