@@ -351,7 +351,7 @@ public class PrecompiledReporting : UiElement
                 gridBuilder.AddAttribute(58, "ChildContent", (RenderFragment)(itemBuilder =>
                 {
                     itemBuilder.OpenComponent<MudStack>(59);
-                    itemBuilder.AddAttribute(60, "Justify", (Justify?)Justify.FlexEnd);
+                    itemBuilder.AddAttribute(60, "Justify", Justify.FlexEnd);
                     itemBuilder.AddAttribute(61, "Row", true);
                     itemBuilder.AddAttribute(62, "ChildContent", (RenderFragment)(stackBuilder =>
                     {

@@ -208,14 +208,11 @@ namespace Velranex.Reporting.Views.Components.Columns
                 return false;
             }
 
-            int children = 0;
-
-            children = Children.Where(ti => ti.IsChecked)
-                               .Count();
+            int checkedChildren = Children.Count(ti => ti.IsChecked);
 
             // This is true only when some children are checked but not all. Nested grandchildren
             // are not inspected; only direct children's IsChecked counts.
-            return children > 0 && children < Children.Count;
+            return checkedChildren > 0 && checkedChildren < Children.Count;
         }
 
         public void SetChecked(bool value)
@@ -279,8 +276,6 @@ namespace Velranex.Reporting.Views.Components.Columns
                     }
                 }
             }
-
-            yield break;
         }
     }
 }

@@ -133,7 +133,7 @@ public class NoFilterComponent : QueryFilterComponentbase
     builder.OpenElement(4, "div");
     builder.AddAttribute(5, "style", "display: grid; grid-template-columns: 1fr auto; align-items: center; width: 100%;");
     builder.OpenComponent<MudSelect<ConditionItem>>(6);
-    builder.AddAttribute(7, "ValueChanged", EventCallback.Factory.Create<ConditionItem>(this, new Func<ConditionItem, Task>(this.OnValueChanged)));
+    builder.AddAttribute(7, "ValueChanged", EventCallback.Factory.Create<ConditionItem>(this, this.OnValueChanged));
     builder.AddAttribute(8, "Value", this.selectedConditionItem);
     // Items are shown by their localized display name in the closed select.
     builder.AddAttribute(9, "ToStringFunc", new Func<ConditionItem, string>(item => item.DisplayName));

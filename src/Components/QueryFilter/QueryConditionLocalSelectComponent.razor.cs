@@ -60,11 +60,11 @@ public class QueryConditionLocalSelectComponent : ComponentBase
     builder.AddAttribute(2, "Margin", Margin.Dense);
     builder.AddAttribute(3, "HelperText", this.LocalizationService.GetStringOrDefault(this.ConditionParameter.Description, string.Empty));
     // The local elements are passed as the fixed option list; only these values can be picked.
-    builder.AddAttribute(4, "Items", (IEnumerable<SelectableItem>)this.ConditionParameter.Elements);
+    builder.AddAttribute(4, "Items", this.ConditionParameter.Elements);
     // The selection is matched against items through ValuePropertySelector, so Value holds an
     // item's Value, not the item itself.
     builder.AddAttribute(5, "SelectedValue", this.ConditionParameter.Value);
-    builder.AddAttribute(6, "SelectedValueChanged", EventCallback.Factory.Create<object?>(this, new Func<object?, Task>(this.ChangeValue)));
+    builder.AddAttribute(6, "SelectedValueChanged", EventCallback.Factory.Create<object?>(this, this.ChangeValue));
     builder.AddAttribute(7, "SelectionMode", VelranexSelectionMode.Single);
     // Clearing the selection reports a null value through ChangeValue.
     builder.AddAttribute(8, "Clearable", true);
